@@ -378,8 +378,12 @@ namespace Dorlaria.Launcher
 				catch (Exception) { }
 				return;
 			}
-			Native.ReleaseCapture();
-			Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);   // drag
+			try
+			{
+				Native.ReleaseCapture();
+				Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);   // drag
+			}
+			catch (EntryPointNotFoundException) { }   // Mono's user32 has no ReleaseCapture: no drag there, and no crash
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
