@@ -94,7 +94,7 @@ namespace Dorlaria.Launcher
 			var rnd = new Random(7);
 			for (int i = 0; i < 140; i++)
 			{
-				_stars.Add(new PointF((float)rnd.NextDouble() * 960, (float)rnd.NextDouble() * 540));
+				_stars.Add(new PointF((float)rnd.NextDouble() * W, (float)rnd.NextDouble() * H));
 				_phases.Add((float)(rnd.NextDouble() * Math.PI * 2));
 			}
 
@@ -152,8 +152,8 @@ namespace Dorlaria.Launcher
 							string.Format("Descargando {0:0.0} MB...", mb)), 0);
 						_updater.Download(queue, delegate (string s, double p) { Set(State.Updating, s, p); });
 					}
-					_cfg.UseAir = m.Files.Any(e => e.Path == "game/Dorlaria.exe");
-					_cfg.AssetsReady = m.Files.Any(e => e.Path == "game/data/xmls.bin") && m.Files.Any(e => e.Path == "game/data/textures.bin");
+					_cfg.UseAir = m.Files.Any(e => e.Path == Config.AirFile);
+					_cfg.AssetsReady = m.Files.Any(e => e.Path == Config.XmlsFile) && m.Files.Any(e => e.Path == Config.TexturesFile);
 					_readySig = m.Signature;
 					_peekAt = _time.Elapsed.TotalSeconds;
 					Set(State.Ready, _cfg.T("Ready. Version ", "Listo. Versión ") + m.Version, 1);
@@ -346,8 +346,8 @@ namespace Dorlaria.Launcher
 			int big = SystemInformation.IconSize.Width;
 			_bigIcon = _bigIcon ?? new Icon(_icon, big, big);
 			_smallIcon = _smallIcon ?? new Icon(_icon, SystemInformation.SmallIconSize);
-			Native.SendMessage(Handle, 0x80, (IntPtr)1, _bigIcon.Handle);
-			Native.SendMessage(Handle, 0x80, (IntPtr)0, _smallIcon.Handle);
+			Native.SendMessage(Handle, Native.WM_SETICON, (IntPtr)Native.ICON_BIG, _bigIcon.Handle);
+			Native.SendMessage(Handle, Native.WM_SETICON, (IntPtr)Native.ICON_SMALL, _smallIcon.Handle);
 		}
 
 		Icon _bigIcon, _smallIcon;
@@ -381,7 +381,7 @@ namespace Dorlaria.Launcher
 			try
 			{
 				Native.ReleaseCapture();
-				Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);   // drag
+				Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, (IntPtr)Native.HTCAPTION, IntPtr.Zero);   // drag
 			}
 			catch (EntryPointNotFoundException) { }   // Mono's user32 has no ReleaseCapture: no drag there, and no crash
 		}
@@ -524,7 +524,7 @@ namespace Dorlaria.Launcher
 			DrawText(g, _cfg.T("Graphics: ", "Gráficos: ") + _cfg.GraphicsName, _gfx.X, _gfx.Y, _gfx.Width, 9, _hover == "gfx" ? GoldHi : Text2, FontStyle.Underline);
 			DrawText(g, "Language: " + _cfg.LangName,
 				LangRect.X, LangRect.Y, LangRect.Width, 9, _hover == "lang" ? GoldHi : Text2, FontStyle.Underline);
-			DrawText(g, "Launcher 2026.10.31.1849" + (_version.Length > 0 ? " · " + _cfg.T("game ", "juego ") + _version : "") + " · " + _cfg.Host, 30, 519, 650, 9, Text2, FontStyle.Regular, 1);
+			DrawText(g, "Launcher " + BuildInfo.Version + (_version.Length > 0 ? " · " + _cfg.T("game ", "juego ") + _version : "") + " · " + _cfg.Host, 30, 519, 650, 9, Text2, FontStyle.Regular, 1);
 
 			// Play.
 			string playLabel = (_state == State.Updating || _state == State.Checking) ? _cfg.T("WAIT", "ESPERÁ")

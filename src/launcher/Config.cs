@@ -58,7 +58,7 @@ namespace Dorlaria.Launcher
         {
             var c = new Config();
             c.Host = "game-server.example";
-            c.Web = "https://game-site.example";
+            c.Web = BuildInfo.Web;
             c.DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dorlaria");
             try
             {

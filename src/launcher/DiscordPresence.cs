@@ -18,7 +18,7 @@ namespace Dorlaria.Launcher
     {
         // The game's Discord developer application. The button opens the website.
         private const string ClientId = "YOUR_DISCORD_CLIENT_ID";
-        private const string Site = "https://game-site.example";
+        private const string Site = BuildInfo.Web;
         private readonly string _file;
         private readonly int _pid;
         private volatile bool _stop;

@@ -116,8 +116,8 @@ namespace Dorlaria.Launcher
                     if (h != IntPtr.Zero && Native.TitleOf(h) != "Dorlaria")
                     {
                         Native.SetWindowText(h, "Dorlaria");
-                        Native.SendMessage(h, 128, (IntPtr)1, _big.Handle);   // WM_SETICON, ICON_BIG
-                        Native.SendMessage(h, 128, (IntPtr)0, _small.Handle); // WM_SETICON, ICON_SMALL
+                        Native.SendMessage(h, Native.WM_SETICON, (IntPtr)Native.ICON_BIG, _big.Handle);
+                        Native.SendMessage(h, Native.WM_SETICON, (IntPtr)Native.ICON_SMALL, _small.Handle);
                     }
                 }
                 catch (InvalidOperationException) { break; }

@@ -23,7 +23,7 @@ namespace Dorlaria.Launcher
             _cfg = cfg;
             ServicePointManager.DefaultConnectionLimit = 4;
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000; } catch (NotSupportedException) { }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch (NotSupportedException) { }
             ServicePointManager.Expect100Continue = false;
         }
 
