@@ -38,7 +38,7 @@ namespace Dorlaria.Launcher
 		readonly Icon _icon;
 		readonly Bitmap _logo;
 		readonly Bitmap _haven;
-		readonly int _k;
+		readonly int _scale;
 		readonly System.Windows.Forms.Timer _clock;
 
 		State _state = State.Checking;
@@ -79,14 +79,14 @@ namespace Dorlaria.Launcher
 			_haven = Darken(new Bitmap(Resource("haven.png")), 0.5f);
 			var bounds = Screen.FromPoint(Cursor.Position).WorkingArea;
 			float dpiX;
-			using (var tmp = CreateGraphics()) dpiX = tmp.DpiX;
-			_k = Math.Max(1, Math.Min((int)Math.Round(dpiX / 96f),
+			using (var g = CreateGraphics()) dpiX = g.DpiX;
+			_scale = Math.Max(1, Math.Min((int)Math.Round(dpiX / 96f),
 				Math.Min(bounds.Width / W, bounds.Height / H)));
 			Text = "Dorlaria";
 			Icon = _icon;
 			FormBorderStyle = FormBorderStyle.None;
 			StartPosition = FormStartPosition.CenterScreen;
-			ClientSize = new Size(W * _k, H * _k);
+			ClientSize = new Size(W * _scale, H * _scale);
 			DoubleBuffered = true;
 			BackColor = Ink;
 			_status = cfg.T("Connecting to the server...", "Conectando con el servidor...");
@@ -213,12 +213,10 @@ namespace Dorlaria.Launcher
 			catch { id = Guid.NewGuid().ToString("N"); }
 			_heartbeat = new System.Threading.Timer(delegate
 			{
-				try { int pl = _runner.Game != null && !_runner.Game.HasExited ? 1 : 0; _updater.FetchText("/launcher/ping?id=" + id + "&playing=" + pl); }
+				try { int playing = _runner.Running ? 1 : 0; _updater.FetchText("/launcher/ping?id=" + id + "&playing=" + playing); }
 				catch { }
 			}, null, 3000, 60000);	// first ping at 3s, then one a minute
 		}
-
-		Rectangle LangRect { get { return _lang; } }
 
 		void FetchLang()
 		{
@@ -353,7 +351,7 @@ namespace Dorlaria.Launcher
 		Icon _bigIcon, _smallIcon;
 
 		// Mouse positions arrive in screen pixels; everything else is canvas.
-		Point Canvas(Point p) { return new Point(p.X / _k, p.Y / _k); }
+		Point Canvas(Point p) { return new Point(p.X / _scale, p.Y / _scale); }
 
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
@@ -365,7 +363,7 @@ namespace Dorlaria.Launcher
 			if (_play.Contains(p)) { Play(); return; }
 			if (_repair.Contains(p) && _state != State.Updating && _state != State.Checking) { Check(true); return; }
 			if (_gfx.Contains(p)) { _cfg.NextGraphics(); Invalidate(); return; }
-			if (LangRect.Contains(p))
+			if (_lang.Contains(p))
 			{
 				_cfg.NextLang();
 				RefreshLang();   // the UI follows now; text downloads after
@@ -391,7 +389,7 @@ namespace Dorlaria.Launcher
 			base.OnMouseMove(e);
 			Point p = Canvas(e.Location);
 			_hover = _play.Contains(p) ? "play" : _close.Contains(p) ? "close" : _min.Contains(p) ? "min"
-				: _repair.Contains(p) ? "repair" : _folder.Contains(p) ? "folder" : _gfx.Contains(p) ? "gfx" : LangRect.Contains(p) ? "lang" : null;
+				: _repair.Contains(p) ? "repair" : _folder.Contains(p) ? "folder" : _gfx.Contains(p) ? "gfx" : _lang.Contains(p) ? "lang" : null;
 			Cursor = _hover != null ? Cursors.Hand : Cursors.Default;
 		}
 
@@ -411,7 +409,7 @@ namespace Dorlaria.Launcher
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			Graphics g = e.Graphics;
-			g.ScaleTransform(_k, _k);	// everything below is 960x540 canvas
+			g.ScaleTransform(_scale, _scale);	// everything below is 960x540 canvas
 			g.InterpolationMode = InterpolationMode.NearestNeighbor;   // pixel art stays pixel
 			g.PixelOffsetMode = PixelOffsetMode.Half;
 			g.SmoothingMode = SmoothingMode.None;
@@ -424,8 +422,8 @@ namespace Dorlaria.Launcher
 			for (int i = 0; i < _stars.Count; i++)
 			{
 				float tw = 0.5f + 0.5f * (float)Math.Sin(t * (1.2f + (i % 5) * 0.4f) + _phases[i]);
-				using (var pen = new SolidBrush(Color.FromArgb((int)(60 + 180 * tw), 200, 214, 255)))
-					g.FillRectangle(pen, (int)_stars[i].X, (int)_stars[i].Y, i % 9 == 0 ? 2 : 1, i % 9 == 0 ? 2 : 1);
+				using (var brush = new SolidBrush(Color.FromArgb((int)(60 + 180 * tw), 200, 214, 255)))
+					g.FillRectangle(brush, (int)_stars[i].X, (int)_stars[i].Y, i % 9 == 0 ? 2 : 1, i % 9 == 0 ? 2 : 1);
 			}
 			// The haven art behind everything, dimmed, with a slow sway.
 			int bob = (int)Math.Round(Math.Sin(t * 0.8) * 3);   // one slow lazy sway, 7px around centre
@@ -449,11 +447,11 @@ namespace Dorlaria.Launcher
 			}
 
 			// Logo: twelve frames across the strip, eight per second.
-			int cap = _logo.Width / 12;
+			int frameWidth = _logo.Width / 12;
 			int frame = (int)(t * 8f) % 12;
-			Rectangle lrect = new Rectangle(28, 26, cap * 3, _logo.Height * 3);
+			Rectangle lrect = new Rectangle(28, 26, frameWidth * 3, _logo.Height * 3);
 			g.DrawImage(_logo, lrect,
-				new Rectangle(frame * cap, 0, cap, _logo.Height), GraphicsUnit.Pixel);
+				new Rectangle(frame * frameWidth, 0, frameWidth, _logo.Height), GraphicsUnit.Pixel);
 
 			DrawText(g, _cfg.T("A broken sky. Six fallen gods. One Heaven.", "Un cielo roto. Seis dioses caídos. Un Heaven."),
 				44, 196, 440, 12, Text1, FontStyle.Italic, 3);
@@ -523,7 +521,7 @@ namespace Dorlaria.Launcher
 			DrawText(g, _cfg.T("Game folder", "Carpeta del juego"), _folder.X, _folder.Y, _folder.Width, 9, _hover == "folder" ? GoldHi : Text2, FontStyle.Underline);
 			DrawText(g, _cfg.T("Graphics: ", "Gráficos: ") + _cfg.GraphicsName, _gfx.X, _gfx.Y, _gfx.Width, 9, _hover == "gfx" ? GoldHi : Text2, FontStyle.Underline);
 			DrawText(g, "Language: " + _cfg.LangName,
-				LangRect.X, LangRect.Y, LangRect.Width, 9, _hover == "lang" ? GoldHi : Text2, FontStyle.Underline);
+				_lang.X, _lang.Y, _lang.Width, 9, _hover == "lang" ? GoldHi : Text2, FontStyle.Underline);
 			DrawText(g, "Launcher " + BuildInfo.Version + (_version.Length > 0 ? " · " + _cfg.T("game ", "juego ") + _version : "") + " · " + _cfg.Host, 30, 519, 650, 9, Text2, FontStyle.Regular, 1);
 
 			// Play.

@@ -84,7 +84,7 @@ namespace Dorlaria.Launcher
 
         private string Build(Dictionary<string, object> o)
         {
-            Func<string, string> Str = y => { object v; return o.TryGetValue(y, out v) && v != null ? v.ToString() : null; };
+            Func<string, string> Str = name => { object v; return o.TryGetValue(name, out v) && v != null ? v.ToString() : null; };
             if (o == null) return null;
             bool menu = o.ContainsKey("menu");
             if (menu)

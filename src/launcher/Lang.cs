@@ -56,9 +56,9 @@ namespace Dorlaria.Launcher
             {
                 var mt = _tpls[i].Key.Match(s);
                 if (!mt.Success) continue;
-                var name = _tplOut[i]; var names = _tpls[i].Value;
-                for (int k = 0; k < names.Length; k++) name = name.Replace(names[k], mt.Groups[k + 1].Value);
-                return name;
+                var text = _tplOut[i]; var names = _tpls[i].Value;
+                for (int k = 0; k < names.Length; k++) text = text.Replace(names[k], mt.Groups[k + 1].Value);
+                return text;
             }
             return s;
         }
