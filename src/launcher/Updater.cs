@@ -37,7 +37,7 @@ namespace Dorlaria.Launcher
 
         public string FetchText(string path)
         {
-            using (var r = (HttpWebResponse)Open(_cfg.BaseUrl + path, 10000, 15000).GetResponse())
+            using (var r = Open(_cfg.BaseUrl + path, 10000, 15000).GetResponse())
             using (var s = new StreamReader(r.GetResponseStream(), System.Text.Encoding.UTF8))
                 return s.ReadToEnd();
         }
